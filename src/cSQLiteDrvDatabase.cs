@@ -388,7 +388,7 @@ namespace SQLiteDrvUtils
 
                             if (bCreateColumns)
                             {
-                                table.Columns.Add(columnName, System.Type.GetType("System.Single"));
+                                table.Columns.Add(columnName, System.Type.GetType("System.Double"));
                             }
 
                             rowRead[i] = sqlite3_column_double(statement, i);
@@ -417,8 +417,8 @@ namespace SQLiteDrvUtils
                             rowRead[i] = sysPointerToString(sqlite3_column_blob(statement, i));
 
                             break;
-                        // Covers SQLiteDataTypes.NULL (5). A SQL NULL becomes an empty string, not
-                        // DBNull.
+                        // Covers SQLiteDataTypes.NULL (5). A SQL NULL becomes an empty string in a
+                        // String column, and DBNull in a column of any other type.
                         default:
                             //другие
 
@@ -427,7 +427,7 @@ namespace SQLiteDrvUtils
                                 table.Columns.Add(columnName, System.Type.GetType("System.String"));
                             }
 
-                            rowRead[i] = "";
+                            rowRead[i] = table.Columns[i].DataType == typeof(string) ? (object)"" : DBNull.Value;
                             break;
                     }
                 }
@@ -484,7 +484,7 @@ namespace SQLiteDrvUtils
                     default:
                         //другие
 
-                        rowRead[i] = "";
+                        rowRead[i] = table.Columns[i].DataType == typeof(string) ? (object)"" : DBNull.Value;
                         break;
                 }
             }
