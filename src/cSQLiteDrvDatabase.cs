@@ -79,6 +79,8 @@ namespace SQLiteDrvUtils
         private static extern IntPtr GetProcessHeap();
         [DllImport("kernel32")]
         private static extern int lstrlen(IntPtr str); //подсчет длины строки в байтах
+        [DllImport("kernel32")]
+        private static extern bool HeapFree(IntPtr heap, uint flags, IntPtr mem);
 
         //SQLite functions
         [DllImport("sqlite3.dll", EntryPoint = "sqlite3_open_v2", CallingConvention = CallingConvention.Cdecl)]
@@ -165,7 +167,11 @@ namespace SQLiteDrvUtils
         {
             sErrorMsg = "";
 
-            int result = sqlite3_open(sysStringToPointer(baseName), out database);
+            IntPtr pBaseName = sysStringToPointer(baseName);
+
+            int result = sqlite3_open(pBaseName, out database);
+
+            HeapFree(GetProcessHeap(), 0, pBaseName);
 
             if (result != SQL_OK)
             {
@@ -188,6 +194,8 @@ namespace SQLiteDrvUtils
             if (result != 1)
             {
                 /* ошибка открытия */
+
+                sqlite3_close(database);
 
                 database = IntPtr.Zero;
 
@@ -265,11 +273,17 @@ namespace SQLiteDrvUtils
 
             int iErrorCode;
 
-            iErrorCode = sqlite3_exec(database, sysStringToPointer(query), IntPtr.Zero, IntPtr.Zero, out pErrorCode);
+            IntPtr pQuery = sysStringToPointer(query);
+
+            iErrorCode = sqlite3_exec(database, pQuery, IntPtr.Zero, IntPtr.Zero, out pErrorCode);
+
+            HeapFree(GetProcessHeap(), 0, pQuery);
 
             if (iErrorCode != SQL_OK)
             {
                 sErrorMsg = "Error executing query: \"" + query + "\"!\n" + sysPointerToString(sqlite3_errmsg(database));
+
+                sqlite3_free(pErrorCode);//освобождение памяти занимаемой сообщением об ошибке
 
                 pErrorCode = IntPtr.Zero;
                 pErrorMsg = IntPtr.Zero;
@@ -288,8 +302,13 @@ namespace SQLiteDrvUtils
 
             // The length passed is the UTF-8 byte count without the terminator, matching what
             // sqlite3_prepare_v2 expects. Success is judged by sqlite3_errcode below, not by this
-            // call's return value.
-            sqlite3_prepare_v2(database, sysStringToPointer(query), sysGetPointerLenght(sysStringToPointer(query)), out statement, out tail);
+            // call's return value. The statement keeps its own copy of the text, so the native copy
+            // is freed at once.
+            IntPtr pQuery = sysStringToPointer(query);
+
+            sqlite3_prepare_v2(database, pQuery, sysGetPointerLenght(pQuery), out statement, out tail);
+
+            HeapFree(GetProcessHeap(), 0, pQuery);
 
             int errorCode = sqlite3_errcode(database);
 
@@ -308,30 +327,51 @@ namespace SQLiteDrvUtils
 
             dtDestination.BeginLoadData();
 
-            //считывание первой строки
-            int resultFirstRow = ReadFirstRow(statement, ref dtDestination); 
-
-            // ReadFirstRow has already stepped past the first row, so the loop runs only while a
-            // further row is waiting. A query with no rows leaves the table empty and, when
-            // columns were not given, with no columns either. A step result other than SQL_ROW
-            // ends the loop silently, and the method still returns true.
-            while (resultFirstRow == SQL_ROW)
+            try
             {
-                resultFirstRow = ReadNextRow(statement, ref dtDestination);
+                //считывание первой строки
+                int resultFirstRow = ReadFirstRow(statement, ref dtDestination); 
+
+                // ReadFirstRow has already stepped past the first row, so the loop runs only while a
+                // further row is waiting. A query with no rows leaves the table empty and, when
+                // columns were not given, with no columns either. A step that fails ends the loop,
+                // and the method returns false with SQLite's reason; the rows read before it stay.
+                while (resultFirstRow == SQL_ROW)
+                {
+                    resultFirstRow = ReadNextRow(statement, ref dtDestination);
+                }
+
+                // An empty query prepares no statement, which is not an error.
+                if (resultFirstRow != SQL_DONE && statement != IntPtr.Zero)
+                {
+                    sErrorMsg = "Error executing query: \"" + query + "\"!\n" + sysPointerToString(sqlite3_errmsg(database));
+
+                    return false;
+                }
             }
+            catch (ArgumentException e)
+            {
+                // A value that does not fit its column, such as text below a first row's integer.
+                sErrorMsg = "Error executing query: \"" + query + "\"!\n" + e.Message;
 
-            // The statement is finalized only after every row is read, because the column pointers
-            // stay valid only while the statement lives.
-            sqlite3_finalize(statement);
+                return false;
+            }
+            finally
+            {
+                // The statement is finalized only after every row is read, because the column
+                // pointers stay valid only while the statement lives.
+                sqlite3_finalize(statement);
 
-            dtDestination.EndLoadData();
+                dtDestination.EndLoadData();
+            }
 
             return true;
         }
 
         /// <summary>
         /// Column types are taken from the storage class of the values in the first row only. Later
-        /// rows whose values have a different class still go into those same columns.
+        /// rows whose values have a different class still go into those same columns, and one that
+        /// does not fit makes ExecuteQuery fail.
         /// </summary>
         private int ReadFirstRow(IntPtr statement, ref DataTable table)
         {
@@ -436,8 +476,10 @@ namespace SQLiteDrvUtils
 
             }
 
+            // A statement that has finished, or failed, is not stepped again: that would run it once
+            // more.
             //переход к следующей строке
-            return sqlite3_step(statement);
+            return result == SQL_ROW ? sqlite3_step(statement) : result;
         }
 
         /// <summary>
@@ -622,7 +664,8 @@ namespace SQLiteDrvUtils
         /// <summary>
         /// Copies the string into native memory as UTF-8 with a terminating zero byte, as the
         /// SQLite calls here expect. A null string gives IntPtr.Zero and allocates nothing. For
-        /// "abc" that is 3 bytes plus the terminator, so 4 bytes are reserved.
+        /// "abc" that is 3 bytes plus the terminator, so 4 bytes are reserved. The caller frees it
+        /// with HeapFree once the native call is done.
         /// </summary>
         private IntPtr sysStringToPointer(string sSourceStr)
         {

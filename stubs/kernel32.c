@@ -1,6 +1,6 @@
-/* Stand-in for Windows' kernel32 on Linux: only the three calls that cSQLiteDrvDatabase imports
-   from "kernel32" (GetProcessHeap, HeapAlloc, lstrlen). .NET finds it as libkernel32.so beside
-   SQLiteDrvUtils.dll; src/SQLiteDrvUtils.csproj builds it with gcc. */
+/* Stand-in for Windows' kernel32 on Linux: only the four calls that cSQLiteDrvDatabase imports
+   from "kernel32" (GetProcessHeap, HeapAlloc, HeapFree, lstrlen). .NET finds it as libkernel32.so
+   beside SQLiteDrvUtils.dll; src/SQLiteDrvUtils.csproj builds it with gcc. */
 #include <stdlib.h>
 #include <string.h>
 
@@ -17,6 +17,14 @@ void *HeapAlloc(void *heap, unsigned int flags, unsigned int bytes)
     (void)heap;
     (void)flags;
     return malloc(bytes);
+}
+
+int HeapFree(void *heap, unsigned int flags, void *mem)
+{
+    (void)heap;
+    (void)flags;
+    free(mem);
+    return 1;
 }
 
 /* The length in bytes up to the zero byte. */

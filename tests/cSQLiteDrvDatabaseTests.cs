@@ -97,13 +97,17 @@ namespace SQLiteDrvUtils.Tests
 
             Assert.Empty(Query("SELECT i FROM t WHERE i < 0").Rows);
 
+            // A statement that gives no rows runs once.
+            Assert.Empty(Query("INSERT INTO t(i) VALUES(7)").Rows);
+            Assert.Equal(2, Query("SELECT count(*) FROM t").Rows[0][0]);
+
             Assert.False(db.ExecuteQuery("SELEC i FROM t", ref table));
             Assert.StartsWith("Error preparing query: \"SELEC i FROM t\"!\n", db.GetErrorMsg());
             Assert.Contains("syntax error", db.GetErrorMsg());
         }
 
         [Fact]
-        public void J4_ExecuteQuery_KeepsRealsWhole_AndNullsInNumberColumns()
+        public void J4_ExecuteQuery_KeepsRealsWhole_AndNullsInNumberColumns_AndRefusesText()
         {
             db.ExecuteNonQuery("CREATE TABLE t(id INTEGER, p INTEGER, r REAL, s TEXT); INSERT INTO t VALUES(1, 10, 3.14159265358, 'a'), (2, NULL, NULL, NULL);");
 
@@ -118,6 +122,12 @@ namespace SQLiteDrvUtils.Tests
 
             Assert.True(db.ExecuteQuery("SELECT p FROM t ORDER BY id DESC", ref given), db.GetErrorMsg());
             Assert.Equal(new object[] { DBNull.Value, 10 }, given.Rows.Cast<DataRow>().Select(r => r[0]));
+
+            // Text below a first row's integer: false, and the statement is finalized, so t can go.
+            DataTable mixed = new DataTable();
+            Assert.False(db.ExecuteQuery("SELECT p FROM t UNION ALL SELECT 'x'", ref mixed));
+            Assert.StartsWith("Error executing query: \"SELECT p FROM t UNION ALL SELECT 'x'\"!\n", db.GetErrorMsg());
+            Assert.True(db.ExecuteNonQuery("DROP TABLE t"), db.GetErrorMsg());
         }
 
         [Fact]
