@@ -269,13 +269,13 @@ namespace SQLiteDrvUtils
 
             //Выполняет SQL (INSERT, UPDATE, DELETE, CREATE TABLE ...) запрос
 
-            IntPtr pErrorMsg, pErrorCode;//указатели на строки с описанием ошибки
+            IntPtr pErrorMsg;//указатель на строку с описанием ошибки
 
             int iErrorCode;
 
             IntPtr pQuery = sysStringToPointer(query);
 
-            iErrorCode = sqlite3_exec(database, pQuery, IntPtr.Zero, IntPtr.Zero, out pErrorCode);
+            iErrorCode = sqlite3_exec(database, pQuery, IntPtr.Zero, IntPtr.Zero, out pErrorMsg);
 
             HeapFree(GetProcessHeap(), 0, pQuery);
 
@@ -283,9 +283,8 @@ namespace SQLiteDrvUtils
             {
                 sErrorMsg = "Error executing query: \"" + query + "\"!\n" + sysPointerToString(sqlite3_errmsg(database));
 
-                sqlite3_free(pErrorCode);//освобождение памяти занимаемой сообщением об ошибке
+                sqlite3_free(pErrorMsg);//освобождение памяти занимаемой сообщением об ошибке
 
-                pErrorCode = IntPtr.Zero;
                 pErrorMsg = IntPtr.Zero;
 
                 return false;
