@@ -329,19 +329,19 @@ namespace SQLiteDrvUtils
             try
             {
                 //считывание первой строки
-                int resultFirstRow = ReadFirstRow(statement, ref dtDestination); 
+                int result = ReadFirstRow(statement, ref dtDestination); 
 
                 // ReadFirstRow has already stepped past the first row, so the loop runs only while a
                 // further row is waiting. A query with no rows leaves the table empty and, when
                 // columns were not given, with no columns either. A step that fails ends the loop,
                 // and the method returns false with SQLite's reason; the rows read before it stay.
-                while (resultFirstRow == SQL_ROW)
+                while (result == SQL_ROW)
                 {
-                    resultFirstRow = ReadNextRow(statement, ref dtDestination);
+                    result = ReadNextRow(statement, ref dtDestination);
                 }
 
                 // An empty query prepares no statement, which is not an error.
-                if (resultFirstRow != SQL_DONE && statement != IntPtr.Zero)
+                if (result != SQL_DONE && statement != IntPtr.Zero)
                 {
                     sErrorMsg = "Error executing query: \"" + query + "\"!\n" + sysPointerToString(sqlite3_errmsg(database));
 
