@@ -466,7 +466,7 @@ namespace SQLiteDrvUtils
                                 table.Columns.Add(columnName, System.Type.GetType("System.String"));
                             }
 
-                            rowRead[i] = table.Columns[i].DataType == typeof(string) ? (object)"" : DBNull.Value;
+                            rowRead[i] = table.Columns[i].DataType == typeof(string) ? "" : DBNull.Value;
                             break;
                     }
                 }
@@ -525,7 +525,7 @@ namespace SQLiteDrvUtils
                     default:
                         //другие
 
-                        rowRead[i] = table.Columns[i].DataType == typeof(string) ? (object)"" : DBNull.Value;
+                        rowRead[i] = table.Columns[i].DataType == typeof(string) ? "" : DBNull.Value;
                         break;
                 }
             }
