@@ -9,8 +9,8 @@ using Xunit;
 namespace SQLiteDrvUtils.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md (J1-J7), each with its error path, through
-    /// cSQLiteDrvDatabase on a database file of the test's own in the temp folder.
+    /// One test a job of the library, each with its error path, through cSQLiteDrvDatabase on a
+    /// database file of the test's own in the temp folder.
     /// </summary>
     public class cSQLiteDrvDatabaseTests : IDisposable
     {
@@ -40,7 +40,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J1_OpenDatabase_OpensTheFile_OrFailsOnAMissingFolder()
+        public void OpenDatabase_OpensTheFile_OrFailsOnAMissingFolder()
         {
             Assert.True(db.bConnected);
             Assert.Equal("", db.GetErrorMsg());
@@ -55,7 +55,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J2_CloseDatabase_Disconnects_AndASecondCallIsHarmless()
+        public void CloseDatabase_Disconnects_AndASecondCallIsHarmless()
         {
             db.CloseDatabase();
             Assert.False(db.bConnected);
@@ -65,7 +65,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J3_ExecuteNonQuery_RunsSeveralStatements_OrReportsTheQueryAndReason()
+        public void ExecuteNonQuery_RunsSeveralStatements_OrReportsTheQueryAndReason()
         {
             Assert.True(db.ExecuteNonQuery("CREATE TABLE t(id INTEGER, name TEXT); INSERT INTO t VALUES(1, 'a'); INSERT INTO t VALUES(2, 'b'); UPDATE t SET name = 'c' WHERE id = 2; DELETE FROM t WHERE id = 1;"));
             Assert.Equal("", db.GetErrorMsg());
@@ -76,7 +76,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J4_ExecuteQuery_TypesColumnsFromTheFirstRow()
+        public void ExecuteQuery_TypesColumnsFromTheFirstRow()
         {
             db.ExecuteNonQuery("CREATE TABLE t(i INTEGER, r REAL, s TEXT, b BLOB, n TEXT); INSERT INTO t VALUES(42, 12345678.91, 'Привет, мир', X'616263', NULL);");
 
@@ -107,7 +107,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J4_ExecuteQuery_KeepsRealsWhole_AndNullsInNumberColumns_AndRefusesText()
+        public void ExecuteQuery_KeepsRealsWhole_AndNullsInNumberColumns_AndRefusesText()
         {
             db.ExecuteNonQuery("CREATE TABLE t(id INTEGER, p INTEGER, r REAL, s TEXT); INSERT INTO t VALUES(1, 10, 3.14159265358, 'a'), (2, NULL, NULL, NULL);");
 
@@ -131,7 +131,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J5_GetTables_ListsMainAndTempNamesSorted_WithoutInternalNames()
+        public void GetTables_ListsMainAndTempNamesSorted_WithoutInternalNames()
         {
             db.ExecuteNonQuery("CREATE TABLE zeta(id INTEGER PRIMARY KEY AUTOINCREMENT, v TEXT); INSERT INTO zeta(v) VALUES('a'); CREATE VIEW alpha AS SELECT v FROM zeta; CREATE TEMP TABLE mid(x);");
 
@@ -139,7 +139,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J6_Transactions_CommitKeeps_RollbackUndoes()
+        public void Transactions_CommitKeeps_RollbackUndoes()
         {
             db.ExecuteNonQuery("CREATE TABLE t(id INTEGER)");
 
@@ -166,7 +166,7 @@ namespace SQLiteDrvUtils.Tests
         }
 
         [Fact]
-        public void J7_PointerHelpers_ReadUtf8_AndAZeroPointer()
+        public void PointerHelpers_ReadUtf8_AndAZeroPointer()
         {
             IntPtr ptr = Marshal.StringToCoTaskMemUTF8("é");
 
